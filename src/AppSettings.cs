@@ -29,6 +29,7 @@ internal sealed class AppSettings
     public string Player { get; set; } = "";
     public bool Paused { get; set; }
     public bool BgmDuck { get; set; } = true;
+    public string BgmEndpoint { get; set; } = BgmClient.DefaultEndpoint;
 
     [JsonIgnore]
     public bool IsLinked => Guid.TryParse(Uuid, out _);

@@ -15,7 +15,7 @@ internal sealed class BgmClient
     /// Only the engine handshake is sent over this URL; the namespace is joined afterwards with a
     /// "40/bgm," packet, so it is not part of the query string.
     /// </summary>
-    private const string Endpoint = "wss://socket.stream.example/socket.io/?EIO=4&transport=websocket";
+    public const string DefaultEndpoint = "wss://socket.stream.example/socket.io/?EIO=4&transport=websocket";
     private const string Namespace = "/bgm";
     private const int MaxMessageBytes = 64 * 1024;
 
@@ -26,6 +26,7 @@ internal sealed class BgmClient
     /// </summary>
     private static readonly TimeSpan IdleWait = TimeSpan.FromSeconds(60);
 
+    private readonly string endpoint;
     private readonly Func<CancellationToken, Task<string>> loadRoom;
     private readonly Func<BgmCommand, Task> handle;
     private readonly string userAgent;
@@ -42,8 +43,9 @@ internal sealed class BgmClient
     /// <summary>目前是否連在線上。</summary>
     public volatile bool Connected;
 
-    public BgmClient(Func<CancellationToken, Task<string>> loadRoom, Func<BgmCommand, Task> handle)
+    public BgmClient(string endpoint, Func<CancellationToken, Task<string>> loadRoom, Func<BgmCommand, Task> handle)
     {
+        this.endpoint = endpoint;
         this.loadRoom = loadRoom;
         this.handle = handle;
         userAgent = "OBSTrackDesktop/" + (typeof(BgmClient).Assembly.GetName().Version?.ToString(3) ?? "1.0.0");
@@ -124,7 +126,7 @@ internal sealed class BgmClient
         using var socket = new ClientWebSocket();
         // UA 只當識別標頭用,不是權限。設不上去就維持系統 UA,不讓它擋掉連線。
         try { socket.Options.SetRequestHeader("User-Agent", userAgent); } catch (Exception) { }
-        await socket.ConnectAsync(new Uri(Endpoint), token).ConfigureAwait(false);
+        await socket.ConnectAsync(new Uri(endpoint), token).ConfigureAwait(false);
 
         var joined = false;
         var timeout = TimeSpan.FromSeconds(60);

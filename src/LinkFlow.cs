@@ -33,14 +33,14 @@ internal static class LinkFlow
             // 24 random bytes as 48 lowercase hex characters, compared exactly against the
             // callback's state.
             var state = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
-            Process.Start(new ProcessStartInfo($"{server}/desktop/link?port={port}&state={state}") { UseShellExecute = true });
+            OpenBrowser($"{server}/desktop/link?port={port}&state={state}");
             using var wait = CancellationTokenSource.CreateLinkedTokenSource(token);
             wait.CancelAfter(WaitLimit);
             while (true)
             {
                 // Connections are handled one at a time; the per-request limit keeps a stalled one
                 // from blocking the next.
-                using var client = await listener.AcceptTcpClientAsync(wait.Token);
+                using var client = await listener.AcceptTcpClientAsync().WaitAsync(wait.Token);
                 var result = await HandleAsync(client, state, wait.Token);
                 if (result is not null) return result;
                 // 不是自己的回呼 — 丟掉,繼續等真的那一次。
@@ -49,6 +49,13 @@ internal static class LinkFlow
         catch (OperationCanceledException) { return null; }       // 逾時、或使用者關掉程式
         catch (Exception) { return null; }
         finally { listener.Stop(); }
+    }
+
+    /// <summary>開瀏覽器。Windows 以外(Mono)交給 xdg-open;開不起來就丟例外。</summary>
+    public static void OpenBrowser(string url)
+    {
+        if (OperatingSystem.IsWindows()) Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        else Process.Start("xdg-open", url);
     }
 
     private static async Task<LinkResult?> HandleAsync(TcpClient client, string state, CancellationToken token)

@@ -97,7 +97,7 @@ internal sealed class NativeMenu : NativeWindow, IDisposable
                 var sub = Build(entry.Children, actions, ref next);
                 // A submenu gets no command id; its handle is passed as the item id, which
                 // MF_POPUP requires.
-                AppendMenuW(menu, flags | MF_POPUP, (nuint)sub.ToInt64(), text);
+                AppendMenuW(menu, flags | MF_POPUP, (nuint)sub, text);
                 continue;
             }
 
@@ -135,5 +135,7 @@ internal sealed class NativeMenu : NativeWindow, IDisposable
         base.WndProc(ref m);
     }
 
-    public void Dispose() => DestroyHandle();
+    // Mono's X11 DestroyWindow takes every window for a control's and throws on this one; there
+    // the handle is only released.
+    public void Dispose() { if (OperatingSystem.IsWindows()) DestroyHandle(); else ReleaseHandle(); }
 }

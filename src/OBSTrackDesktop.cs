@@ -51,7 +51,7 @@ sealed class TrayApp : ApplicationContext
         ducker = new BgmDucker(watcher, () => playerFilter);
         // The callback reads bgmEnabled on each command, so turning ducking off takes effect
         // without rebuilding the client.
-        bgm = new BgmClient(LoadBgmRoomAsync, (BgmCommand command) => bgmEnabled ? ducker.HandleAsync(command) : Task.CompletedTask);
+        bgm = new BgmClient(settings.BgmEndpoint, LoadBgmRoomAsync, (BgmCommand command) => bgmEnabled ? ducker.HandleAsync(command) : Task.CompletedTask);
 
         icon = LoadIcon();
         tray = new NotifyIcon
@@ -445,7 +445,7 @@ sealed class TrayApp : ApplicationContext
     {
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+            LinkFlow.OpenBrowser(url);
         }
         catch { }
     }
@@ -482,5 +482,3 @@ sealed class TrayApp : ApplicationContext
         base.ExitThreadCore();
     }
 }
-
-enum SendResult { Ok, InvalidUuid, Offline }
