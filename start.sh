@@ -10,7 +10,7 @@ port=${OBSTRACK_PORT:-8787}
 node stubs/server.js "$port" > "${TMPDIR:-/tmp}/obstrack-server.log" 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
-until curl -s -o /dev/null "http://127.0.0.1:$port/desktop"; do sleep 0.2; done
+until curl -s -o /dev/null "http://127.0.0.1:$port/desktop"; do kill -0 $server 2>/dev/null || exit 1; sleep 0.2; done
 
 # settings.json: Server and the BGM socket point at the stand-in, the other keys are kept.
 settings="${XDG_CONFIG_HOME:-$HOME/.config}/OBSTrackDesktop/settings.json"
