@@ -155,10 +155,11 @@ sealed class TrayApp : ApplicationContext
         // seek was seen; otherwise this tick does nothing.
         if (!forceSend && key == lastKey && !periodic && !seeked) return;
 
-        var result = await sender.SendAsync(server, current, snapshot, token);
-        // Cleared even on failure, because the cleared lastKey below already forces the next send
+        // Cleared before the send, so a request made while it is in flight forces the next one;
+        // cleared even on failure, because the cleared lastKey below already forces the next send
         // once retryAt passes.
         forceSend = false;
+        var result = await sender.SendAsync(server, current, snapshot, token);
         if (result == SendResult.Ok)
         {
             lastKey = key;

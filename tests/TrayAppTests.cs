@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using Xunit;
 
 namespace OBSTrackDesktop.Tests;
@@ -7,10 +10,10 @@ namespace OBSTrackDesktop.Tests;
 [Collection("stand-in")]
 public sealed class TrayAppTests(StandInServer server)
 {
-    private async Task<(TrayApp App, string Uuid, string Room)> StartedAsync(bool paused = false)
+    private async Task<(TrayApp App, string Uuid, string Room)> StartedAsync(bool paused = false, string? url = null)
     {
         var (uuid, room) = await server.NewAccountAsync();
-        new AppSettings { Server = server.Url, Uuid = uuid, Username = "streamer", Paused = paused, BgmDuck = false }.Save();
+        new AppSettings { Server = url ?? server.Url, Uuid = uuid, Username = "streamer", Paused = paused, BgmDuck = false }.Save();
         return (new TrayApp(), uuid, room);
     }
 
@@ -36,6 +39,46 @@ public sealed class TrayAppTests(StandInServer server)
 
         Assert.Equal(sent, server.Count("POST /desktop/send/" + uuid));
         Assert.True(AppSettings.Load().Paused);
+    }
+
+    [Fact]
+    public async Task ResumeDuringASendSendsTheTrackAgain()
+    {
+        // A server of the test's own, which holds the first track send while sending is paused and resumed.
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(url + "/");
+        listener.Start();
+        var held = new TaskCompletionSource<bool>();
+        var release = new TaskCompletionSource<bool>();
+        var tracks = 0;
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                if (new StreamReader(context.Request.InputStream).ReadToEnd().Contains("title") && ++tracks == 1)
+                {
+                    held.SetResult(true);
+                    await release.Task;
+                }
+                context.Response.ContentType = "application/json";
+                context.Response.OutputStream.Write(Encoding.UTF8.GetBytes("{}"), 0, 2);
+                context.Response.Close();
+            }
+        });
+        MediaFile.Write(new { appId = "Spotify.exe", title = "歌", playing = true, position = 10, duration = 200 });
+        var (app, _, _) = await StartedAsync(url: url);
+        Assert.True(await Task.WhenAny(held.Task, Task.Delay(10000)) == held.Task);
+
+        Entry(app, "暫停傳送").Click!();
+        Entry(app, "暫停傳送").Click!();
+        release.SetResult(true);
+        await StandInServer.Eventually(() => Task.FromResult(tracks == 2), seconds: 5);
+        app.ExitThread();
     }
 
     [Fact]
