@@ -32,10 +32,7 @@ public sealed class StandInServer : IDisposable
         Environment.SetEnvironmentVariable("OBSTRACK_MEDIA", Path.Combine(home, "media.json"));
         Directory.CreateDirectory(home);
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort();
         Url = "http://127.0.0.1:" + port;
         var ready = new TaskCompletionSource<bool>();
         process = Process.Start(new ProcessStartInfo("node", $"stubs/server.js {port}")
@@ -69,6 +66,15 @@ public sealed class StandInServer : IDisposable
         var page = await http.GetStringAsync(Url + "/desktop");
         var at = page.IndexOf(room, StringComparison.Ordinal);
         return page.Substring(at, page.IndexOf("</section>", at, StringComparison.Ordinal) - at);
+    }
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     public Task PostBgmAsync(string room, string json) =>

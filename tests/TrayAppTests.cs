@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using Xunit;
@@ -45,10 +44,7 @@ public sealed class TrayAppTests(StandInServer server)
     public async Task ResumeDuringASendSendsTheTrackAgain()
     {
         // A server of the test's own, which holds the first track send while sending is paused and resumed.
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var url = "http://127.0.0.1:" + StandInServer.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add(url + "/");
         listener.Start();
