@@ -1,5 +1,3 @@
-#pragma warning disable CS8625
-
 namespace OBSTrackDesktop;
 
 sealed class TrayApp : ApplicationContext
