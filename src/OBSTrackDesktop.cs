@@ -17,7 +17,7 @@ sealed class TrayApp : ApplicationContext
 
     readonly BgmDucker ducker;
     readonly BgmClient bgm;
-    readonly System.Threading.SynchronizationContext ui;
+    readonly SynchronizationContext ui;
     readonly Icon icon;
     readonly NotifyIcon tray;
     readonly AppSettings settings = AppSettings.Load();
@@ -40,7 +40,7 @@ sealed class TrayApp : ApplicationContext
     {
         // Falls back to a new Forms context when none is installed yet, so Post always has a UI
         // thread target.
-        ui = System.Threading.SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
+        ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
         server = settings.ServerUrl;
         uuid = settings.IsLinked ? settings.Uuid : "";
         playerFilter = settings.Player ?? "";
@@ -49,7 +49,7 @@ sealed class TrayApp : ApplicationContext
         ducker = new BgmDucker(watcher, () => playerFilter);
         // The callback reads bgmEnabled on each command, so turning ducking off takes effect
         // without rebuilding the client.
-        bgm = new BgmClient(settings.BgmEndpoint, LoadBgmRoomAsync, (BgmCommand command) => bgmEnabled ? ducker.HandleAsync(command) : Task.CompletedTask);
+        bgm = new BgmClient(settings.BgmEndpoint, LoadBgmRoomAsync, command => bgmEnabled ? ducker.HandleAsync(command) : Task.CompletedTask);
 
         icon = LoadIcon();
         tray = new NotifyIcon
