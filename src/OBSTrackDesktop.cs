@@ -308,16 +308,16 @@ sealed class TrayApp : ApplicationContext
         var filter = playerFilter;
         var entries = new List<MenuEntry>
         {
-            PlayerOption("自動（正在播放的那一個）", "", filter),
-            PlayerOption("只讀 Spotify", "spotify", filter),
+            PlayerOption("自動（正在播放的那一個）", PlayerNames.Auto, filter),
+            PlayerOption("只讀 Spotify", PlayerNames.SpotifyOnly, filter),
         };
 
         var sessions = watcher.ListSessions()
-            .Where(s => !s.AppId.Contains("spotify", StringComparison.OrdinalIgnoreCase))
+            .Where(s => !s.AppId.Contains(PlayerNames.SpotifyOnly, StringComparison.OrdinalIgnoreCase))
             .ToList();
         // A chosen player that is neither automatic nor Spotify and has no open session still gets
         // an entry, so the checked choice stays visible.
-        var custom = filter.Length > 0 && filter != "spotify";
+        var custom = filter.Length > 0 && filter != PlayerNames.SpotifyOnly;
         var listed = sessions.Any(s => string.Equals(s.AppId, filter, StringComparison.OrdinalIgnoreCase));
 
         // A separator is added only when something follows it.
