@@ -23,7 +23,7 @@ public sealed class ServerTests(StandInServer server)
         var page = await server.TrackAsync(room);
         Assert.Contains("播放中：第二首 - 歌手（專輯）Spotify 42/200", page);
         Assert.Contains("data:image/png;base64," + Convert.ToBase64String(cover), page);
-        Assert.Equal(1, server.Count("POST /desktop/cover/" + uuid));
+        Assert.Equal(1, await server.CountAsync("POST /desktop/cover/" + uuid));
 
         Assert.Equal(SendResult.Ok, await sender.SendAsync(server.Url, uuid, null, default));
         Assert.Contains("idle", await server.TrackAsync(room));

@@ -80,7 +80,17 @@ public sealed class StandInServer : IDisposable
     public Task PostBgmAsync(string room, string json) =>
         http.PostAsync(Url + "/bgm/" + room, new StringContent(json, Encoding.UTF8, "application/json"));
 
-    public int Count(string request)
+    /// <summary>How often the server logged this request, once the log has come through up to now.</summary>
+    public async Task<int> CountAsync(string request)
+    {
+        // The log arrives through a pipe, behind the replies; a request of its own marks how far it has come.
+        var marker = "/sync/" + Guid.NewGuid().ToString("N");
+        using (await http.GetAsync(Url + marker)) { }
+        await Eventually(() => Task.FromResult(Logged("GET " + marker) == 1));
+        return Logged(request);
+    }
+
+    private int Logged(string request)
     {
         lock (log) return log.Count(l => l.StartsWith(request, StringComparison.Ordinal));
     }

@@ -31,12 +31,12 @@ public sealed class TrayAppTests(StandInServer server)
 
         Entry(app, "暫停傳送").Click!();
         await Shows(room, "idle");
-        var sent = server.Count("POST /desktop/send/" + uuid);
+        var sent = await server.CountAsync("POST /desktop/send/" + uuid);
         MediaFile.Write(new { appId = "Spotify.exe", title = "第二首", playing = true, position = 10, duration = 200 });
         await Task.Delay(2500);
         app.ExitThread();
 
-        Assert.Equal(sent, server.Count("POST /desktop/send/" + uuid));
+        Assert.Equal(sent, await server.CountAsync("POST /desktop/send/" + uuid));
         Assert.True(AppSettings.Load().Paused);
     }
 
@@ -106,6 +106,6 @@ public sealed class TrayAppTests(StandInServer server)
         (app, var uuid, _) = await StartedAsync(paused: true);
         await Task.Delay(1500);
         app.ExitThread();
-        Assert.Equal(0, server.Count("POST /desktop/send/" + uuid));
+        Assert.Equal(0, await server.CountAsync("POST /desktop/send/" + uuid));
     }
 }
